@@ -426,8 +426,7 @@ namespace SupportUtility
             }
             catch (Exception ex)
             {
-                // The whole exception text, not just its message, is placed into the new message.
-                throw new Exception(string.Format("Failed to update Elements service configuration with the new port number {0}.", ex));
+                throw new Exception(string.Format("Failed to update Elements service configuration with the new port number {0}.", servicePort), ex);
             }
         }
         private void updateCoreConfig(int servicePort)
@@ -451,7 +450,7 @@ namespace SupportUtility
             }
             catch (Exception ex)
             {
-                throw new Exception(string.Format("Failed to update Core service configuration with the new port number {0}.", ex));
+                throw new Exception(string.Format("Failed to update Core service configuration with the new port number {0}.", servicePort), ex);
             }
         }
         private void restartService(String serviceName)
