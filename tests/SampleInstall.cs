@@ -16,6 +16,7 @@ namespace SupportUtility.Tests
     {
         public const string ElementsKey = @"Software\Melretro\SQLInventoryManager";
         public const string DashboardKey = @"Software\Melretro\CWF";
+        public const string JobManagerKey = @"Software\Melretro\SQLEnterpriseJobManager";
 
         public static string Create()
         {
@@ -32,6 +33,7 @@ namespace SupportUtility.Tests
             }
             SetKey(ElementsKey, folder + "/Elements/", "3.2.1");
             SetKey(DashboardKey, folder + "/Dashboard/", "2.0.4");
+            SetKey(JobManagerKey, folder + "/JobManager/", "4.1.0");
             return folder;
         }
 

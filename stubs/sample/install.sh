@@ -6,7 +6,7 @@ set -eu
 dest=$(realpath -m "$1")
 here=$(cd "$(dirname "$0")" && pwd)
 mkdir -p "$dest"
-cp -r "$here/Elements" "$here/Dashboard" "$dest/"
+cp -r "$here/Elements" "$here/Dashboard" "$here/JobManager" "$dest/"
 
 key() { # registry key, install folder, version
   mkdir -p "$dest/registry/LocalMachine/software/melretro/$1"
@@ -15,6 +15,7 @@ key() { # registry key, install folder, version
 }
 key sqlinventorymanager "$dest/Elements" 3.2.1
 key cwf "$dest/Dashboard" 2.0.4
+key sqlenterprisejobmanager "$dest/JobManager" 4.1.0
 
 mkdir -p "/Programs/Melretro/SQL Elements"
 echo "http://localhost:9290/" > "/Programs/Melretro/SQL Elements/SQL Elements.lnk"
