@@ -26,7 +26,7 @@ namespace SupportUtility.Tests
             return File.ReadAllText(Path.Combine(folder, "Dashboard/WebApplication/conf/web.properties"));
         }
 
-        private string StandardError(Action action)
+        internal static string StandardError(Action action)
         {
             TextWriter error = Console.Error;
             StringWriter restarts = new StringWriter();

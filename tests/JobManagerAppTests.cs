@@ -71,22 +71,12 @@ namespace SupportUtility.Tests
         {
             JobManagerApp app = Load();
             bool isWebPortChanged = false;
-            TextWriter error = Console.Error;
-            StringWriter restarts = new StringWriter();
-            Console.SetError(restarts);
-            try
-            {
-                app.ChangePorts(9375, 9276, ref isWebPortChanged);
-            }
-            finally
-            {
-                Console.SetError(error);
-            }
+            string restarts = ElementsAppTests.StandardError(() => app.ChangePorts(9375, 9276, ref isWebPortChanged));
 
             Assert.True(isWebPortChanged);
             Assert.Equal("http-port = 9375\nCoreServicesBaseUrl = http://localhost:9276/MelretroCoreServices/V1\nEnableAuthenticationForRest = true\n",
                 File.ReadAllText(JobManagerFile("Enterprise Job Manager/WebApplication/melretro-main/conf/web.properties")));
-            Assert.Equal("SQLEnterpriseJobManagerWebApplicationService stopped\nSQLEnterpriseJobManagerWebApplicationService running\n", restarts.ToString());
+            Assert.Equal("SQLEnterpriseJobManagerWebApplicationService stopped\nSQLEnterpriseJobManagerWebApplicationService running\n", restarts);
             Assert.Equal(9375, app.WebPort);
         }
 
