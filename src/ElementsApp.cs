@@ -463,8 +463,8 @@ namespace SupportUtility
                 if (service.Status != ServiceControllerStatus.Stopped && service.Status != ServiceControllerStatus.StopPending)
                 {
                     service.Stop();
-                    service.WaitForStatus(ServiceControllerStatus.Stopped);
                 }
+                service.WaitForStatus(ServiceControllerStatus.Stopped);
                 service.Start();
                 service.WaitForStatus(ServiceControllerStatus.Running);
             }
@@ -472,6 +472,10 @@ namespace SupportUtility
             {
                 // Wraps the original error as inner exception so the cause is kept.
                 throw new Exception(string.Format("Failed to re-start service {0}", serviceName), ex);
+            }
+            finally
+            {
+                service.Dispose();
             }
         }
         private void updateShortcut(int webPort)

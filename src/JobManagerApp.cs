@@ -431,10 +431,11 @@ namespace SupportUtility
                     conn.Open();
                     using (SqlCommand cmd = new SqlCommand(sql, conn))
                     {
-                        // Ports are passed as text because REPLACE works on strings. Ten
-                        // characters covers the five digits a valid port can have.
-                        cmd.Parameters.Add("@currentPort", System.Data.SqlDbType.NVarChar, 10).Value = currentServicePort.ToString();
-                        cmd.Parameters.Add("@newPort", System.Data.SqlDbType.NVarChar, 10).Value = newServicePort.ToString();
+                        // Ports are passed as text, with their colon so that only the URL's port is
+                        // replaced, because REPLACE works on strings. Ten characters covers the colon
+                        // and the five digits a valid port can have.
+                        cmd.Parameters.Add("@currentPort", System.Data.SqlDbType.NVarChar, 10).Value = ":" + currentServicePort.ToString();
+                        cmd.Parameters.Add("@newPort", System.Data.SqlDbType.NVarChar, 10).Value = ":" + newServicePort.ToString();
                         cmd.ExecuteNonQuery();
                     }
                 }
@@ -456,8 +457,8 @@ namespace SupportUtility
                 if ((controller.Status != ServiceControllerStatus.Stopped) && (controller.Status != ServiceControllerStatus.StopPending))
                 {
                     controller.Stop();
-                    controller.WaitForStatus(ServiceControllerStatus.Stopped);
                 }
+                controller.WaitForStatus(ServiceControllerStatus.Stopped);
 
                 controller.Start();
                 controller.WaitForStatus(ServiceControllerStatus.Running);
@@ -467,6 +468,10 @@ namespace SupportUtility
                 // The service name is kept in the message, and the original error is kept as the
                 // inner exception.
                 throw new Exception(string.Format("Failed to re-start service {0}", serviceName), e);
+            }
+            finally
+            {
+                controller.Dispose();
             }
         }
 

@@ -116,11 +116,14 @@ namespace SupportUtility
             }
 
             Uri uri = PackUriHelper.CreatePartUri(MakeRelative(filePath));
-            PackagePart part = package.CreatePart(uri, contentType, CompressionOption.Maximum);
-            // Stream the file content into the destination zip part
+            // Stream the file content into the destination zip part, created once the file is open
             using (FileStream fileStream = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                CopyStream(fileStream, part.GetStream());
+                PackagePart part = package.CreatePart(uri, contentType, CompressionOption.Maximum);
+                using (Stream partStream = part.GetStream())
+                {
+                    CopyStream(fileStream, partStream);
+                }
             }
         }
 

@@ -14,7 +14,7 @@ namespace System.ServiceProcess
         Running = 4
     }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private static readonly Dictionary<string, ServiceControllerStatus> statuses = new Dictionary<string, ServiceControllerStatus>();
         private readonly string serviceName;
@@ -55,6 +55,13 @@ namespace System.ServiceProcess
             {
                 Thread.Sleep(100);
             }
+        }
+
+        /// <summary>
+        /// Holds no service handle, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         private void setStatus(ServiceControllerStatus status, string word)
