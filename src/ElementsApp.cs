@@ -111,7 +111,6 @@ namespace SupportUtility
         /// </summary>
         public void Load()
         {
-            string value;
             System.Configuration.Configuration config;
 
             try

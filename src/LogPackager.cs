@@ -10,7 +10,6 @@ namespace SupportUtility
     /// </summary>
     internal class LogPackager : IDisposable
     {
-        // Fields
         private const string CORE_LOGS_RELATIVE_PATH = @"Core\Logs";
         private const string ELEMENTS_CS_LOGS_RELATIVE_PATH = @"Elements\CollectionService\Logs";
         private const string ELEMENTS_WS_LOG_RELATIVE_PATH = @"Elements\WebApplication\log";
@@ -18,7 +17,6 @@ namespace SupportUtility
         private Uri relativePathStart = null;
         private ZipPackage package;
 
-        // Methods
         /// <summary>
         /// Creates the zip file, overwriting any existing file
         /// </summary>
@@ -162,11 +160,9 @@ namespace SupportUtility
             const int bufSize = 0x1000;
             byte[] buf = new byte[bufSize];
             int bytesRead = 0;
-            int bCount = 0;
             while ((bytesRead = source.Read(buf, 0, bufSize)) > 0)
             {
                 target.Write(buf, 0, bytesRead);
-                bCount += bytesRead;
             }
         }
     }
