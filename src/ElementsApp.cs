@@ -480,10 +480,9 @@ namespace SupportUtility
         private void updateShortcut(int webPort)
         {
             // Start menu link destintation to updated with new web port to ensure futrue shortcut is accurate.
-            String startMenuLnk = string.Empty;
             // The link lives in the all-users start menu, so saving it needs write access there,
             // typically admin rights.
-            startMenuLnk = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu) + @"\Programs\Melretro\SQL Elements\SQL Elements.lnk";
+            String startMenuLnk = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu) + @"\Programs\Melretro\SQL Elements\SQL Elements.lnk";
             String newLink = String.Format("http://localhost:{0}/", webPort.ToString());
 
             // No link, nothing to update; this is not an error.
@@ -493,9 +492,8 @@ namespace SupportUtility
                 Shell32.Folder shellFolder = shell.NameSpace(System.IO.Path.GetDirectoryName(startMenuLnk));
                 Shell32.FolderItem folderItem = shellFolder.Items().Item(System.IO.Path.GetFileName(startMenuLnk));
                 Shell32.ShellLinkObject linkObject = (Shell32.ShellLinkObject)folderItem.GetLink;
-                Shell32.IShellLinkDual2 shellLink = (Shell32.IShellLinkDual2)linkObject;
-                shellLink.Path = newLink;
-                shellLink.Save(Type.Missing);
+                linkObject.Path = newLink;
+                linkObject.Save(Type.Missing);
             }
         }
     }

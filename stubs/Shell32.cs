@@ -61,13 +61,7 @@ namespace Shell32
         }
     }
 
-    public interface IShellLinkDual2
-    {
-        string Path { get; set; }
-        void Save(object vWhere);
-    }
-
-    public class ShellLinkObject : IShellLinkDual2
+    public class ShellLinkObject
     {
         private readonly string linkFile;
 
